@@ -315,6 +315,19 @@ END",
                 @"IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = 'UX_MitarbeiterFingerprints_Mitarbeiter_Slot' AND object_id = OBJECT_ID(N'dbo.MitarbeiterFingerprints'))
 BEGIN
     CREATE UNIQUE INDEX UX_MitarbeiterFingerprints_Mitarbeiter_Slot ON dbo.MitarbeiterFingerprints(MitarbeiterId, Slot);
+END",
+                @"IF OBJECT_ID(N'dbo.ProgrammSitzungen', N'U') IS NULL
+BEGIN
+    CREATE TABLE dbo.ProgrammSitzungen
+    (
+        Id INT IDENTITY(1,1) NOT NULL CONSTRAINT PK_ProgrammSitzungen PRIMARY KEY,
+        MitarbeiterId INT NULL,
+        Benutzername NVARCHAR(120) NOT NULL,
+        Rechnername NVARCHAR(120) NOT NULL,
+        Programmversion NVARCHAR(40) NOT NULL,
+        GestartetAm DATETIME NOT NULL DEFAULT GETDATE(),
+        LetzteAktivitaetAm DATETIME NOT NULL DEFAULT GETDATE()
+    );
 END"
             };
         }
@@ -517,6 +530,16 @@ WHERE NOT EXISTS (SELECT 1 FROM `Einstellungen` WHERE `Id` = 1);",
     CONSTRAINT `FK_MitarbeiterFingerprints_Mitarbeiter`
         FOREIGN KEY (`MitarbeiterId`) REFERENCES `Mitarbeiter`(`Id`)
         ON DELETE CASCADE
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;",
+                @"CREATE TABLE IF NOT EXISTS `ProgrammSitzungen`
+(
+    `Id` INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    `MitarbeiterId` INT NULL,
+    `Benutzername` VARCHAR(120) NOT NULL,
+    `Rechnername` VARCHAR(120) NOT NULL,
+    `Programmversion` VARCHAR(40) NOT NULL,
+    `GestartetAm` DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+    `LetzteAktivitaetAm` DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;"
             };
         }

@@ -445,6 +445,97 @@ namespace ArbeitszeiterfassungMA.Services
             return result;
         }
 
+        /// <summary>
+        /// Reads the employee's own presets for a new entry: daily hours and the optional core-time
+        /// columns. Returns null when the employee row is missing; an absent column gives null for
+        /// that value.
+        /// </summary>
+        private static async Task<MitarbeiterEntryDefaults> LoadMitarbeiterEntryDefaultsAsync(
+            DbConnection connection,
+            DatabaseProvider provider,
+            int mitarbeiterId)
+        {
+            var columns = await GetMitarbeiterColumnsAsync(connection, provider).ConfigureAwait(false);
+            var idColumn = ResolveFirstExistingColumn(columns, "Id", "MitarbeiterId");
+            if (string.IsNullOrWhiteSpace(idColumn))
+            {
+                return null;
+            }
+
+            // Missing columns are selected as NULL so the reader ordinals 0 to 3 stay fixed.
+            var selects = new[]
+            {
+                ResolveFirstExistingColumn(columns, "TagesStunden", "Tagessoll", "SollStundenTag"),
+                ResolveFirstExistingColumn(columns, "KernzeitBeginn", "KernarbeitszeitBeginn", "StandardBeginn"),
+                ResolveFirstExistingColumn(columns, "KernzeitEnde", "KernarbeitszeitEnde", "StandardEnde"),
+                ResolveFirstExistingColumn(columns, "StandardPauseMinuten", "PauseMinuten")
+            }.Select(x => string.IsNullOrWhiteSpace(x) ? "NULL" : EscapeIdentifier(x, provider));
+            var tableName = provider == DatabaseProvider.MySql ? "`Mitarbeiter`" : "dbo.Mitarbeiter";
+            var sql = provider == DatabaseProvider.MySql
+                ? "SELECT " + string.Join(", ", selects) + " FROM " + tableName + " WHERE " + EscapeIdentifier(idColumn, provider) + " = @id LIMIT 1;"
+                : "SELECT TOP 1 " + string.Join(", ", selects) + " FROM " + tableName + " WHERE " + EscapeIdentifier(idColumn, provider) + " = @id;";
+
+            using (var command = CreateCommand(connection))
+            {
+                command.CommandText = sql;
+                AddParameter(command, "@id", mitarbeiterId);
+                using (var reader = await command.ExecuteReaderAsync().ConfigureAwait(false))
+                {
+                    if (!await reader.ReadAsync().ConfigureAwait(false))
+                    {
+                        return null;
+                    }
+
+                    // Only positive daily hours count; zero or NULL leaves the caller's fallback.
+                    var tagesStunden = ReadNullableDecimal(reader.GetValue(0));
+                    return new MitarbeiterEntryDefaults
+                    {
+                        TagesStunden = tagesStunden.HasValue && tagesStunden.Value > 0m ? tagesStunden : null,
+                        Beginn = ConvertToNullableTimeSpan(reader.GetValue(1)),
+                        Ende = ConvertToNullableTimeSpan(reader.GetValue(2)),
+                        PauseMinuten = ReadNullableInt(reader.GetValue(3))
+                    };
+                }
+            }
+        }
+
+        /// <summary>
+        /// The daily hours stored in MitarbeiterMonatsvorgaben for the month of datum. Null when
+        /// the table, a column or the row is missing or the value is NULL; a stored 0 is returned
+        /// as 0.
+        /// </summary>
+        private static async Task<decimal?> LoadMonatsvorgabeTagesStundenAsync(
+            DbConnection connection,
+            DatabaseProvider provider,
+            int mitarbeiterId,
+            DateTime datum)
+        {
+            var columns = await GetTableColumnsAsync(connection, null, provider, "MitarbeiterMonatsvorgaben").ConfigureAwait(false);
+            var mitarbeiterColumn = ResolveFirstExistingColumn(columns, "MitarbeiterId", "MitarbeiterID", "IdMitarbeiter");
+            var jahrColumn = ResolveFirstExistingColumn(columns, "Jahr", "Year");
+            var monatColumn = ResolveFirstExistingColumn(columns, "Monat", "Month");
+            var tagesStundenColumn = ResolveFirstExistingColumn(columns, "TagesStunden", "Tagessoll", "SollStundenTag");
+            if (string.IsNullOrWhiteSpace(mitarbeiterColumn) || string.IsNullOrWhiteSpace(jahrColumn) || string.IsNullOrWhiteSpace(monatColumn) || string.IsNullOrWhiteSpace(tagesStundenColumn))
+            {
+                return null;
+            }
+
+            var tableName = provider == DatabaseProvider.MySql ? "`MitarbeiterMonatsvorgaben`" : "dbo.MitarbeiterMonatsvorgaben";
+            var where = " FROM " + tableName + " WHERE " + EscapeIdentifier(mitarbeiterColumn, provider) + " = @mitarbeiterId AND " + EscapeIdentifier(jahrColumn, provider) + " = @jahr AND " + EscapeIdentifier(monatColumn, provider) + " = @monat";
+            var sql = provider == DatabaseProvider.MySql
+                ? "SELECT " + EscapeIdentifier(tagesStundenColumn, provider) + where + " LIMIT 1;"
+                : "SELECT TOP 1 " + EscapeIdentifier(tagesStundenColumn, provider) + where + ";";
+
+            using (var command = CreateCommand(connection))
+            {
+                command.CommandText = sql;
+                AddParameter(command, "@mitarbeiterId", mitarbeiterId);
+                AddParameter(command, "@jahr", datum.Year);
+                AddParameter(command, "@monat", datum.Month);
+                return ReadNullableDecimal(await command.ExecuteScalarAsync().ConfigureAwait(false));
+            }
+        }
+
         private static async Task<MonatsvorgabeStunden> LoadMitarbeiterStundenAsync(
             DbConnection connection,
             DbTransaction transaction,

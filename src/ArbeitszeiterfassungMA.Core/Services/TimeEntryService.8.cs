@@ -51,24 +51,24 @@ namespace ArbeitszeiterfassungMA.Services
             string code,
             ArbeitszeitRegelSeverity severity,
             string meldung,
-            bool kannUebersteuertWerden,
-            int? erfasstePauseMinuten = null,
-            int? erforderlichePauseMinuten = null,
-            decimal? nettoStunden = null,
-            DateTime? zeitraumBeginn = null,
-            DateTime? zeitraumEnde = null)
+            bool darfUeberschriebenWerden = false,
+            int? istPauseMinuten = null,
+            int? sollPauseMinuten = null,
+            decimal? istNettoStunden = null,
+            DateTime? zeitraumVon = null,
+            DateTime? zeitraumBis = null)
         {
             return new ArbeitszeitRegelViolation
             {
                 Code = code,
                 Severity = severity,
                 Meldung = meldung,
-                KannUebersteuertWerden = kannUebersteuertWerden,
-                ErfasstePauseMinuten = erfasstePauseMinuten,
-                ErforderlichePauseMinuten = erforderlichePauseMinuten,
-                NettoStunden = nettoStunden,
-                ZeitraumBeginn = zeitraumBeginn,
-                ZeitraumEnde = zeitraumEnde
+                KannUebersteuertWerden = darfUeberschriebenWerden,
+                ErfasstePauseMinuten = istPauseMinuten,
+                ErforderlichePauseMinuten = sollPauseMinuten,
+                NettoStunden = istNettoStunden,
+                ZeitraumBeginn = zeitraumVon,
+                ZeitraumEnde = zeitraumBis
             };
         }
 
@@ -80,7 +80,7 @@ namespace ArbeitszeiterfassungMA.Services
             DbConnection connection,
             DbTransaction transaction,
             DatabaseProvider provider,
-            int? mitarbeiterId)
+            int? mitarbeiterId = null)
         {
             ArbeitszeitRegelSettings settings = new ArbeitszeitRegelSettings();
             HashSet<string> columns = await GetEinstellungenColumnsAsync(connection, transaction, provider).ConfigureAwait(false);
@@ -183,6 +183,40 @@ namespace ArbeitszeiterfassungMA.Services
             }
 
             return columns;
+        }
+
+        /// <summary>
+        /// Column names of any table, case-insensitive; an empty set when the table does not
+        /// exist, which callers read as "table absent".
+        /// </summary>
+        private static async Task<HashSet<string>> GetTableColumnsAsync(DbConnection connection, DbTransaction transaction, DatabaseProvider provider, string tableName)
+        {
+            HashSet<string> columns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            using (DbCommand command = CreateCommand(connection, transaction))
+            {
+                command.CommandText = provider == DatabaseProvider.MySql
+                    ? "SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = @tableName;"
+                    : "SELECT c.name FROM sys.columns c INNER JOIN sys.objects o ON c.object_id = o.object_id WHERE o.type = 'U' AND o.name = @tableName;";
+                command.CommandType = CommandType.Text;
+                AddParameter(command, "@tableName", tableName);
+                using (DbDataReader reader = await command.ExecuteReaderAsync().ConfigureAwait(false))
+                {
+                    while (await reader.ReadAsync().ConfigureAwait(false))
+                    {
+                        if (!reader.IsDBNull(0))
+                        {
+                            columns.Add(Convert.ToString(reader.GetValue(0), CultureInfo.InvariantCulture));
+                        }
+                    }
+                }
+            }
+
+            return columns;
+        }
+
+        private static Task<HashSet<string>> GetMitarbeiterColumnsAsync(DbConnection connection, DatabaseProvider provider, DbTransaction transaction = null)
+        {
+            return GetTableColumnsAsync(connection, transaction, provider, "Mitarbeiter");
         }
 
         /// <summary>

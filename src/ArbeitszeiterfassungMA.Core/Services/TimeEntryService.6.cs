@@ -67,6 +67,73 @@ ORDER BY COALESCE(z.Beginn, z.Ende) ASC, z.Id ASC;";
         }
 
         /// <summary>
+        /// Returns entries of every type from fromDate to toDate, both dates included; a null bound
+        /// leaves that side open. With excludeIds the records carry Id 0 instead of their database
+        /// id.
+        /// </summary>
+        private static async Task<IReadOnlyList<ZeiteintragRecord>> GetEntriesInRangeInternal(
+            DbConnection connection,
+            DbTransaction transaction,
+            DatabaseProvider provider,
+            int mitarbeiterId,
+            DateTime? fromDate,
+            DateTime? toDate,
+            bool excludeIds)
+        {
+            string projekteTable = provider == DatabaseProvider.MySql ? "Projekte" : "dbo.Projekte";
+            string sql = "SELECT z.Id, z.MitarbeiterId, z.Datum, z.Beginn, z.Ende, z.PauseMinuten, z.Typ, z.Arbeitsort, z.ProjektId, p.Name AS ProjektName\n"
+                + "FROM Zeiteintraege z\n"
+                + "LEFT JOIN " + projekteTable + " p ON p.Id = z.ProjektId\n"
+                + "WHERE z.MitarbeiterId = @mitarbeiterId\n"
+                + (fromDate.HasValue ? "  AND z.Datum >= @fromDate\n" : string.Empty)
+                + (toDate.HasValue ? "  AND z.Datum <= @toDate\n" : string.Empty)
+                + "ORDER BY z.Datum ASC, COALESCE(z.Beginn, z.Ende) ASC, z.Id ASC;";
+
+            using (var command = CreateCommand(connection, transaction))
+            {
+                command.CommandText = sql;
+                command.CommandType = System.Data.CommandType.Text;
+                AddParameter(command, "@mitarbeiterId", mitarbeiterId);
+                if (fromDate.HasValue)
+                {
+                    AddParameter(command, "@fromDate", fromDate.Value.Date);
+                }
+
+                if (toDate.HasValue)
+                {
+                    AddParameter(command, "@toDate", toDate.Value.Date);
+                }
+
+                using (var reader = await command.ExecuteReaderAsync().ConfigureAwait(false))
+                {
+                    var items = new List<ZeiteintragRecord>();
+                    while (await reader.ReadAsync().ConfigureAwait(false))
+                    {
+                        var entry = ReadEntry(reader);
+                        if (excludeIds)
+                        {
+                            entry.Id = 0;
+                        }
+
+                        items.Add(entry);
+                    }
+
+                    return items;
+                }
+            }
+        }
+
+        private static Task<IReadOnlyList<ZeiteintragRecord>> GetAllEntriesInternal(
+            DbConnection connection,
+            DbTransaction transaction,
+            DatabaseProvider provider,
+            int mitarbeiterId,
+            bool excludeIds)
+        {
+            return GetEntriesInRangeInternal(connection, transaction, provider, mitarbeiterId, null, null, excludeIds);
+        }
+
+        /// <summary>
         /// Finds the most recent entry that was started but not closed, across all dates. Returns
         /// null when none exists. If several are open, the latest date, then the latest start, then
         /// the highest Id wins.
@@ -224,7 +291,7 @@ SELECT @result;";
         /// The result of the release is read and ignored; releasing a lock that is not held does
         /// not raise an error here.
         /// </summary>
-        private static async Task ReleaseLoginSessionLockAsync(DbConnection connection, DatabaseProvider provider, string lockName)
+        internal static async Task ReleaseLoginSessionLockAsync(DbConnection connection, DatabaseProvider provider, string lockName)
         {
             using (var command = CreateCommand(connection))
             {

@@ -148,7 +148,7 @@ namespace ArbeitszeiterfassungMA.Services
                 : "[" + identifier.Replace("]", "]]") + "]";
         }
 
-        private static void AddParameter(DbCommand command, string name, object value)
+        internal static void AddParameter(DbCommand command, string name, object value)
         {
             var parameter = command.CreateParameter();
             parameter.ParameterName = name;

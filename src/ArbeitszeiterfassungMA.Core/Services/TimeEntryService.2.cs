@@ -330,6 +330,74 @@ ORDER BY z.GueltigVon DESC;";
             return result;
         }
 
+        /// <summary>
+        /// Active projects running on the date whose allowed place admits the entry's place,
+        /// ordered by name. Without the Projekte table the list is empty.
+        /// </summary>
+        private static async Task<IReadOnlyList<ProjektOption>> LoadProjektOptionenInternalAsync(DbConnection connection, DbTransaction? transaction, DatabaseProvider provider, DateTime datum, int arbeitsort)
+        {
+            var result = new List<ProjektOption>();
+            if ((await GetTableColumnsAsync(connection, transaction, provider, "Projekte").ConfigureAwait(false)).Count == 0)
+                return result;
+            var sql = provider == DatabaseProvider.MySql
+                ? "SELECT `Id`, `Name`, `Aktiv`, `ArbeitsortErlaubt` FROM `Projekte` WHERE `Aktiv` = 1 AND `Beginn` <= @datum AND (`Ende` IS NULL OR `Ende` >= @datum) ORDER BY `Name`;"
+                : "SELECT Id, Name, Aktiv, ArbeitsortErlaubt FROM dbo.Projekte WHERE Aktiv = 1 AND Beginn <= @datum AND (Ende IS NULL OR Ende >= @datum) ORDER BY Name;";
+            using var command = CreateCommand(connection, transaction);
+            command.CommandText = sql;
+            command.CommandType = CommandType.Text;
+            AddParameter(command, "@datum", datum.Date);
+            using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
+            while (await reader.ReadAsync().ConfigureAwait(false))
+            {
+                // A NULL allowed place counts as both places, like the column default 2.
+                var arbeitsortErlaubt = reader.IsDBNull(3) ? ProjektArbeitsortHelper.Beides : Convert.ToInt32(reader.GetValue(3), CultureInfo.InvariantCulture);
+                if (ProjektArbeitsortHelper.IstErlaubt(arbeitsortErlaubt, arbeitsort))
+                    result.Add(ReadProjektOption(reader));
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Loads one project, active or not; null when the table or the row is missing.
+        /// </summary>
+        private static async Task<ProjektOption?> LoadProjektOptionInternalAsync(DbConnection connection, DbTransaction? transaction, DatabaseProvider provider, int projektId)
+        {
+            if ((await GetTableColumnsAsync(connection, transaction, provider, "Projekte").ConfigureAwait(false)).Count == 0)
+                return null;
+            using var command = CreateCommand(connection, transaction);
+            command.CommandText = provider == DatabaseProvider.MySql
+                ? "SELECT `Id`, `Name`, `Aktiv` FROM `Projekte` WHERE `Id` = @projektId LIMIT 1;"
+                : "SELECT TOP 1 Id, Name, Aktiv FROM dbo.Projekte WHERE Id = @projektId;";
+            command.CommandType = CommandType.Text;
+            AddParameter(command, "@projektId", projektId);
+            using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
+            return await reader.ReadAsync().ConfigureAwait(false) ? ReadProjektOption(reader) : null;
+        }
+
+        private static ProjektOption ReadProjektOption(DbDataReader reader)
+        {
+            return new ProjektOption
+            {
+                Id = Convert.ToInt32(reader.GetValue(0), CultureInfo.InvariantCulture),
+                Name = reader.IsDBNull(1) ? string.Empty : Convert.ToString(reader.GetValue(1), CultureInfo.InvariantCulture)!,
+                Aktiv = !reader.IsDBNull(2) && ConvertToNullableBool(reader.GetValue(2)) == true
+            };
+        }
+
+        /// <summary>
+        /// Keeps a project only when it is offered for the date and place, or when the entry
+        /// already carries it; anything else, and ids of 0 or below, become no project.
+        /// </summary>
+        private static async Task<int?> NormalizeProjektIdForSaveAsync(DbConnection connection, DbTransaction? transaction, DatabaseProvider provider, DateTime datum, int arbeitsort, int? projektId, int? bestehendeProjektId)
+        {
+            if (!projektId.HasValue || projektId.Value <= 0)
+                return null;
+            if (projektId == bestehendeProjektId)
+                return projektId;
+            var angeboten = await LoadProjektOptionenInternalAsync(connection, transaction, provider, datum.Date, arbeitsort).ConfigureAwait(false);
+            return angeboten.Any(x => x.Id == projektId.Value) ? projektId : null;
+        }
+
         private static Task<decimal> LoadEmployeeTargetHoursAsync(DbConnection connection, DbTransaction? transaction, DatabaseProvider provider, int mitarbeiterId, DateTime datum)
         {
             return LoadEmployeeTargetHoursAsync(connection, transaction, provider, mitarbeiterId, datum, new SollstundenBerechnungCache());

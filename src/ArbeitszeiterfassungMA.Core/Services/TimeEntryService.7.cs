@@ -102,17 +102,54 @@ namespace ArbeitszeiterfassungMA.Services
             // parts separately when there are gaps.
             if (erforderlichePause > 0 && auswertung.AnrechenbarePauseMinuten < erforderlichePause)
             {
+                // When configured as an error, a break violation cannot be overridden by
+                // confirmation.
                 verstoesse.Add(CreateViolation(
                     "AZG_PAUSE_TOO_SHORT",
-                    ArbeitszeitRegelSeverity.Warnung,
+                    einstellungen.PausenverstossAlsFehler ? ArbeitszeitRegelSeverity.Fehler : ArbeitszeitRegelSeverity.Warnung,
                     ErstellePausenverstossMeldung(eintrag.Datum, auswertung, erforderlichePause),
-                    darfUeberschriebenWerden: true,
+                    darfUeberschriebenWerden: !einstellungen.PausenverstossAlsFehler,
                     istPauseMinuten: auswertung.AnrechenbarePauseMinuten,
                     sollPauseMinuten: erforderlichePause,
                     istNettoStunden: nettoStunden,
                     zeitraumVon: auswertung.ZeitraumBeginn,
                     zeitraumBis: auswertung.ZeitraumEnde));
             }
+        }
+
+        /// <summary>
+        /// Builds the proposal of the break-correction dialog from an AZG_PAUSE_TOO_SHORT finding
+        /// of the entry being saved: the missing minutes are added to this entry's own pause.
+        /// </summary>
+        public static PausenKorrekturVorschlag ErstellePausenKorrekturVorschlag(
+            ArbeitszeitRegelViolation verstoss,
+            DateTime datum,
+            TimeSpan beginn,
+            TimeSpan ende,
+            int pauseMinuten)
+        {
+            var erfasst = verstoss?.ErfasstePauseMinuten ?? Math.Max(0, pauseMinuten);
+            var erforderlich = verstoss?.ErforderlichePauseMinuten ?? 0;
+            var fehlend = Math.Max(0, erforderlich - erfasst);
+            var neuePause = pauseMinuten + fehlend;
+            var innerhalbBereich = neuePause >= 0 && neuePause <= 999;
+            var kannAnlegen = innerhalbBereich && CalculateEffectiveHours(beginn, ende, neuePause).HasValue;
+
+            return new PausenKorrekturVorschlag
+            {
+                Datum = datum.Date,
+                NettoStunden = verstoss?.NettoStunden ?? 0m,
+                ErfasstePauseMinuten = erfasst,
+                ErforderlichePauseMinuten = erforderlich,
+                FehlendePauseMinuten = fehlend,
+                NeuePauseMinutenFuerAktuellenEintrag = neuePause,
+                KannAutomatischAngelegtWerden = kannAnlegen,
+                AutomatikHinweis = kannAnlegen
+                    ? $"\"Pause anlegen\" erhöht die Pause dieses Eintrags von {pauseMinuten.ToString(CultureInfo.InvariantCulture)} auf {neuePause.ToString(CultureInfo.InvariantCulture)} Min. und speichert ihn."
+                    : innerhalbBereich
+                        ? "Mit der fehlenden Pause bliebe in diesem Eintrag keine Arbeitszeit übrig. Bitte den Eintrag manuell korrigieren."
+                        : "Die Pause dieses Eintrags würde 999 Min. überschreiten. Bitte den Eintrag manuell korrigieren."
+            };
         }
 
         private static TagesArbeitszeitAuswertung ErmittleTagesArbeitszeitAuswertung(IEnumerable<ZeiteintragRecord> tagesEintraege)

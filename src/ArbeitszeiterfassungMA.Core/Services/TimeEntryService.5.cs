@@ -230,6 +230,80 @@ namespace ArbeitszeiterfassungMA.Services
             }
         }
 
+        /// <summary>
+        /// Completes the employee's open entry (Gehe). The stored date and start stay as they are;
+        /// end, pause, type, place and project come from the input.
+        /// </summary>
+        private async Task<OperationResult> UpdateOpenEntryAsync(
+            DbConnection connection,
+            DbTransaction transaction,
+            DatabaseProvider provider,
+            int mitarbeiterId,
+            DateTime datum,
+            TimeSpan? ende,
+            int pauseMinuten,
+            int existingOpenEntryId,
+            string typ,
+            int arbeitsort,
+            int? projektId)
+        {
+            ZeiteintragRecord existing = await GetEntryByIdInternalAsync(connection, transaction, provider, existingOpenEntryId).ConfigureAwait(false);
+            if (existing == null || existing.MitarbeiterId != mitarbeiterId || !existing.IsOffen)
+                return OperationResult.Fail("Der offene Eintrag konnte nicht geladen werden oder ist bereits abgeschlossen.");
+
+            if (ende == null)
+                return OperationResult.Fail("Für den Abschluss des offenen Eintrags muss eine Gehe-Zeit gesetzt werden.");
+
+            ZeiteintragRecord pruefEntry = new ZeiteintragRecord
+            {
+                Id = existing.Id,
+                MitarbeiterId = mitarbeiterId,
+                Datum = existing.Datum.Date,
+                Beginn = existing.Beginn,
+                Ende = ende,
+                PauseMinuten = pauseMinuten,
+                Arbeitsort = ArbeitsortHelper.Normalisieren(arbeitsort),
+                Typ = typ,
+                IstAbschlussOffenerEintrag = true
+            };
+
+            IReadOnlyList<ArbeitszeitRegelViolation> violations = await ValidateEntryBeforeSaveAsync(connection, transaction, provider, pruefEntry, istAbschlussOffenerEintrag: true).ConfigureAwait(false);
+            ArbeitszeitRegelViolation blocking = violations.FirstOrDefault(x => x.Severity == ArbeitszeitRegelSeverity.Fehler);
+            if (blocking != null)
+                return OperationResult.Fail(blocking.Meldung);
+
+            decimal? effektivStunden = CalculateEffectiveHours(existing.Beginn, ende, pauseMinuten);
+            if (effektivStunden == null)
+                return OperationResult.Fail("Die Pause darf nicht größer oder gleich der erfassten Arbeitszeit sein.");
+
+            projektId = await NormalizeProjektIdForSaveAsync(connection, transaction, provider, existing.Datum, arbeitsort, projektId, existing.ProjektId).ConfigureAwait(false);
+
+            using (DbCommand command = CreateCommand(connection, transaction))
+            {
+                command.CommandType = CommandType.Text;
+                // Ende IS NULL keeps a second session from closing the same entry twice.
+                command.CommandText =
+                    "UPDATE Zeiteintraege\nSET Ende = @ende,\n    PauseMinuten = @pauseMinuten,\n    EffektivStunden = @effektivStunden,\n    Typ = @typ,\n    Arbeitsort = @arbeitsort,\n    ProjektId = @projektId,\n    Notiz = @notiz\nWHERE Id = @id AND MitarbeiterId = @mitarbeiterId AND Ende IS NULL;";
+
+                AddParameter(command, "@id", existing.Id);
+                AddParameter(command, "@mitarbeiterId", mitarbeiterId);
+                AddParameter(command, "@ende", ende);
+                AddParameter(command, "@pauseMinuten", pauseMinuten);
+                AddParameter(command, "@effektivStunden", effektivStunden.Value);
+                AddParameter(command, "@typ", typ);
+                AddParameter(command, "@arbeitsort", ArbeitsortHelper.Normalisieren(arbeitsort));
+                AddParameter(command, "@projektId", projektId.HasValue && projektId.Value > 0 ? (object)projektId.Value : DBNull.Value);
+                AddParameter(command, "@notiz", ErstelleMitarbeitermodulNotiz("Abgeschlossen über Mitarbeitermodul", violations));
+
+                int affectedRows = await command.ExecuteNonQueryAsync().ConfigureAwait(false);
+                if (affectedRows <= 0)
+                    return OperationResult.Fail("Der offene Eintrag konnte nicht abgeschlossen werden.");
+
+                await SpeichereRegeluebersteuerungImAuditAsync(connection, transaction, provider, mitarbeiterId, existing.Id, existing.Datum.Date, violations).ConfigureAwait(false);
+                return OperationResult.Ok("Der Zeiteintrag wurde abgeschlossen.");
+            }
+        }
+
         private static bool SindZeitdatenUnveraendert(ZeiteintragRecord bestehenderEintrag, DateTime datum, TimeSpan? beginn, TimeSpan? ende, int pauseMinuten, string typ)
         {
             // A change from absence to work, or back, never counts as unchanged, so the full rule
