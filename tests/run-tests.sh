@@ -30,4 +30,6 @@ mariadb --no-defaults --socket="$tmp/mysqld.sock" -u root \
     -e "CREATE USER 'azma'@'127.0.0.1' IDENTIFIED BY 'azma-test'; GRANT ALL ON *.* TO 'azma'@'127.0.0.1';" || { cat "$tmp/server.log"; exit 1; }
 
 export AZMA_TEST_DB_HOST=127.0.0.1 AZMA_TEST_DB_PORT="$port" AZMA_TEST_DB_USER=azma AZMA_TEST_DB_PASSWORD=azma-test
-dotnet test ArbeitszeiterfassungMA.slnx
+# dotnet test builds only the test projects; the build covers the WPF program as well.
+dotnet build ArbeitszeiterfassungMA.slnx || exit 1
+dotnet test ArbeitszeiterfassungMA.slnx --no-build
