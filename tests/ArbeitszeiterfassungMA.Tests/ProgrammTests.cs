@@ -1,3 +1,5 @@
+using System;
+using System.Threading;
 using System.Threading.Tasks;
 using Arbeitszeiterfassung.Sitzungspruefung;
 using ArbeitszeiterfassungMA.Services;
@@ -13,6 +15,13 @@ namespace ArbeitszeiterfassungMA.Tests
         public ProgrammTests(DatenbankFixture db)
         {
             _db = db;
+        }
+
+        private sealed class WartenderUiKontext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
+            }
         }
 
         [Fact]
@@ -40,7 +49,15 @@ namespace ArbeitszeiterfassungMA.Tests
             int id = await _db.NeuerMitarbeiterAsync("Zoe Sitzung");
             ProgrammSitzungsService sitzung = ProgrammSitzungsFactory.Erstellen(await _db.SettingsStore.LoadAsync(), _db.ConnectionFactory);
 
-            sitzung.Start(id, "Zoe Sitzung");
+            // App calls Start on the UI thread and waits for it there; a continuation that needs
+            // that thread would never run.
+            Thread uiThread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new WartenderUiKontext());
+                sitzung.Start(id, "Zoe Sitzung");
+            }) { IsBackground = true };
+            uiThread.Start();
+            Assert.True(uiThread.Join(TimeSpan.FromSeconds(30)));
             object angemeldet = await _db.WertAsync("SELECT COUNT(*) FROM ProgrammSitzungen WHERE MitarbeiterId = @p0 AND Benutzername = 'Zoe Sitzung';", id);
             sitzung.Dispose();
 

@@ -28,8 +28,8 @@ namespace ArbeitszeiterfassungMA.Services
 
         public static void OpenHelp(Window owner, int helpContextId)
         {
-            string text;
-            if (!HilfeTexte.TryGetValue(helpContextId, out text!))
+            string? text;
+            if (!HilfeTexte.TryGetValue(helpContextId, out text))
             {
                 text = "Mit dem Mitarbeiterprogramm erfassen Sie Arbeitszeit, Urlaub und Krankheit und sehen Ihre Historie. Drücken Sie F1 in einem Fenster, um Hilfe zu diesem Fenster zu erhalten.";
             }

@@ -22,8 +22,8 @@ namespace ArbeitszeiterfassungMA.Services
         public static void Attach(Window window)
         {
             string schluessel = window.GetType().Name;
-            string text;
-            if (IniDatabaseSettingsStore.ReadIniFile(GetPath()).TryGetValue(schluessel, out text!))
+            string? text;
+            if (IniDatabaseSettingsStore.ReadIniFile(GetPath()).TryGetValue(schluessel, out text))
             {
                 Rect platz;
                 Rect bildschirm = new Rect(SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenTop, SystemParameters.VirtualScreenWidth, SystemParameters.VirtualScreenHeight);
