@@ -108,6 +108,25 @@ namespace ArbeitszeiterfassungMA.Tests
         }
 
         [Fact]
+        public void ScannerpruefungOhneSdkImProgrammordner()
+        {
+            FingerAuflegen(6);
+            string sdk = Path.Combine(AppContext.BaseDirectory, "SecuGen.FDxSDKPro.Windows.dll");
+            File.Move(sdk, sdk + ".weg");
+            try
+            {
+                FingerprintScannerStatus status = FingerprintScannerService.PruefeScanner("SecuGenHamsterPro20", true);
+
+                Assert.False(status.ScannerGefunden);
+                Assert.StartsWith("SecuGen SDK-Assembly nicht gefunden.", status.Meldung);
+            }
+            finally
+            {
+                File.Move(sdk + ".weg", sdk);
+            }
+        }
+
+        [Fact]
         public async Task GespeicherterFingerabdruckMeldetAktivenMitarbeiterAn()
         {
             int aktivId = await _db.NeuerMitarbeiterAsync("Finn Finger");
