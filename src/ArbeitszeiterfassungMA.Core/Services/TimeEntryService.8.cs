@@ -154,35 +154,11 @@ namespace ArbeitszeiterfassungMA.Services
             return settings;
         }
 
-        private static async Task<HashSet<string>> GetEinstellungenColumnsAsync(DbConnection connection, DbTransaction transaction, DatabaseProvider provider)
+        private static Task<HashSet<string>> GetEinstellungenColumnsAsync(DbConnection connection, DbTransaction transaction, DatabaseProvider provider)
         {
             // Case-insensitive, because the column lookups below test several spellings against
             // names as the database reports them.
-            HashSet<string> columns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            string sql = provider == DatabaseProvider.MySql
-                ? "SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = 'Einstellungen';"
-                : "SELECT c.name FROM sys.columns c INNER JOIN sys.objects o ON c.object_id = o.object_id WHERE o.type = 'U' AND o.name = N'Einstellungen';";
-            using (DbCommand command = CreateCommand(connection, transaction))
-            {
-                command.CommandText = sql;
-                command.CommandType = CommandType.Text;
-                using (DbDataReader reader = await command.ExecuteReaderAsync().ConfigureAwait(false))
-                {
-                    while (await reader.ReadAsync().ConfigureAwait(false))
-                    {
-                        if (!reader.IsDBNull(0))
-                        {
-                            string value = Convert.ToString(reader.GetValue(0), CultureInfo.InvariantCulture);
-                            if (!string.IsNullOrWhiteSpace(value))
-                            {
-                                columns.Add(value);
-                            }
-                        }
-                    }
-                }
-            }
-
-            return columns;
+            return GetTableColumnsAsync(connection, transaction, provider, "Einstellungen");
         }
 
         /// <summary>
