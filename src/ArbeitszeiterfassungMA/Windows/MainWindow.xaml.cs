@@ -322,7 +322,7 @@ namespace ArbeitszeiterfassungMA.Windows
                 bool istZeiteintrag = typ == "Arbeit" || typ == "Gleitzeit";
                 if (istZeiteintrag && gehe.HasValue && await _timeEntryService.GetArbeitszeitpruefungAktivAsync(_user.Id))
                 {
-                    int? bestaetigtePause = await PruefeArbeitszeitregelnAsync(datum, _bearbeiteterEintrag == null && _offenerEintrag != null ? _offenerEintrag.Beginn : komme, gehe.Value, pause, bestehenderEintragId);
+                    int? bestaetigtePause = await PruefeArbeitszeitregelnAsync(datum, komme, gehe.Value, pause, bestehenderEintragId);
                     if (!bestaetigtePause.HasValue)
                     {
                         return;
