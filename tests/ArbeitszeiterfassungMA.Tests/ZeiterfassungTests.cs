@@ -148,6 +148,32 @@ namespace ArbeitszeiterfassungMA.Tests
         }
 
         [Fact]
+        public async Task SollstundenFolgenDemNeuerenArbeitszeitmodell()
+        {
+            int id = await _db.NeuerMitarbeiterAsync("Karla Modellwechsel");
+            DateTime alterTag = DatenbankFixture.Werktag(DateTime.Today.AddDays(7));
+            DateTime neuerTag = DatenbankFixture.Werktag(alterTag.AddDays(1));
+            await _db.AusfuehrenAsync("CREATE TABLE IF NOT EXISTS Arbeitszeitmodelle (Id INT AUTO_INCREMENT PRIMARY KEY, AbwesenheitsBerechnungsart INT NULL);");
+            await _db.AusfuehrenAsync("CREATE TABLE IF NOT EXISTS ArbeitszeitmodellTage (Id INT AUTO_INCREMENT PRIMARY KEY, ArbeitszeitmodellId INT NOT NULL, Wochentag INT NOT NULL, SollMinuten INT NULL, IstArbeitstag TINYINT(1) NULL);");
+            await _db.AusfuehrenAsync("CREATE TABLE IF NOT EXISTS MitarbeiterArbeitszeitmodell (Id INT AUTO_INCREMENT PRIMARY KEY, MitarbeiterId INT NOT NULL, ArbeitszeitmodellId INT NOT NULL, GueltigVon DATE NOT NULL, GueltigBis DATE NULL);");
+            // The older open-ended model gives 8 hours a weekday, the newer one from neuerTag 4 hours.
+            foreach (var (minuten, gueltigVon) in new[] { (480, alterTag.AddDays(-30)), (240, neuerTag) })
+            {
+                await _db.AusfuehrenAsync("INSERT INTO Arbeitszeitmodelle (AbwesenheitsBerechnungsart) VALUES (0);");
+                int modellId = System.Convert.ToInt32(await _db.WertAsync("SELECT MAX(Id) FROM Arbeitszeitmodelle;"));
+                for (int wochentag = 1; wochentag <= 5; wochentag++)
+                    await _db.AusfuehrenAsync("INSERT INTO ArbeitszeitmodellTage (ArbeitszeitmodellId, Wochentag, SollMinuten, IstArbeitstag) VALUES (@p0, @p1, @p2, 1);", modellId, wochentag, minuten);
+                await _db.AusfuehrenAsync("INSERT INTO MitarbeiterArbeitszeitmodell (MitarbeiterId, ArbeitszeitmodellId, GueltigVon) VALUES (@p0, @p1, @p2);", id, modellId, gueltigVon);
+            }
+            Assert.True((await _db.Service.SaveEntryAsync(id, alterTag, null, null, 0, 0, "Krank", 0, null)).Success);
+            Assert.True((await _db.Service.SaveEntryAsync(id, neuerTag, null, null, 0, 0, "Krank", 0, null)).Success);
+
+            IReadOnlyList<ZeiteintragRecord> anzeige = await _db.Service.GetDisplayEntriesAsync(id, alterTag, neuerTag);
+
+            Assert.Equal(new[] { 8m, 4m }, anzeige.Select(x => x.BewerteteSollStunden));
+        }
+
+        [Fact]
         public async Task AbgeschlossenerMonatSperrtBearbeitung()
         {
             int id = await _db.NeuerMitarbeiterAsync("Lena Monatsabschluss");

@@ -218,17 +218,6 @@ namespace ArbeitszeiterfassungMA.Services
             DateTime datum,
             SollstundenBerechnungCache cache)
         {
-            if (cache != null)
-            {
-                // The cache is searched by validity range, not by date key. Any cached model whose
-                // range covers the date is reused, and the first match wins.
-                var gecachtesModell = cache.Arbeitszeitmodelle.FirstOrDefault(x => x.GueltigVon <= datum.Date && (!x.GueltigBis.HasValue || x.GueltigBis.Value.Date >= datum.Date));
-                if (gecachtesModell != null)
-                {
-                    return gecachtesModell;
-                }
-            }
-
             var zuordnungColumns = await GetTableColumnsCachedAsync(connection, transaction, provider, "MitarbeiterArbeitszeitmodell", cache).ConfigureAwait(false);
             var modellColumns = await GetTableColumnsCachedAsync(connection, transaction, provider, "ArbeitszeitmodellTage", cache).ConfigureAwait(false);
 
@@ -282,6 +271,18 @@ namespace ArbeitszeiterfassungMA.Services
                     modellId = Convert.ToInt32(reader.GetValue(0), CultureInfo.InvariantCulture);
                     gueltigVon = Convert.ToDateTime(reader.GetValue(1), CultureInfo.InvariantCulture).Date;
                     gueltigBis = reader.IsDBNull(2) ? (DateTime?)null : Convert.ToDateTime(reader.GetValue(2), CultureInfo.InvariantCulture).Date;
+                }
+            }
+
+            if (cache != null)
+            {
+                // The assignment valid on the date is looked up for every date, since a newer
+                // assignment may start inside the range of an older open-ended one. Only the
+                // model loaded for that assignment is reused.
+                var gecachtesModell = cache.Arbeitszeitmodelle.FirstOrDefault(x => x.ArbeitszeitmodellId == modellId && x.GueltigVon == gueltigVon);
+                if (gecachtesModell != null)
+                {
+                    return gecachtesModell;
                 }
             }
 
