@@ -500,6 +500,13 @@ namespace ArbeitszeiterfassungMA.Services
         /// </summary>
         private static bool HasOverlap(IReadOnlyList<ZeiteintragRecord> entries, TimeSpan start, TimeSpan? end, int? excludeId)
         {
+            // An end before the start crosses midnight, as in CalculateEffectiveHours, so it is
+            // compared as a time of the following day.
+            if (end.HasValue && end.Value < start)
+            {
+                end = end.Value.Add(TimeSpan.FromDays(1));
+            }
+
             foreach (ZeiteintragRecord entry in entries)
             {
                 if (excludeId.HasValue && entry.Id == excludeId.Value)
@@ -535,6 +542,11 @@ namespace ArbeitszeiterfassungMA.Services
                 }
 
                 TimeSpan entryEnd = entry.Ende.Value;
+                if (entryEnd < entryStart)
+                {
+                    entryEnd = entryEnd.Add(TimeSpan.FromDays(1));
+                }
+
                 if (!end.HasValue)
                 {
                     // An open new entry overlaps a closed one only if its start lies inside it,
