@@ -173,7 +173,9 @@ namespace ArbeitszeiterfassungMA.Services.Fingerprint
                 try
                 {
                     // A null candidate means the SDK has no device-name enum, and CreateManager
-                    // then falls back to the parameterless constructor.
+                    // then falls back to the parameterless constructor. The manager of a failed
+                    // candidate is closed and disposed first.
+                    Dispose();
                     _manager = CreateManager(deviceName, deviceNameType);
                     int initResult = InvokeInitIfAvailable(deviceName, deviceNameType);
                     if (initResult != 0)
@@ -200,7 +202,7 @@ namespace ArbeitszeiterfassungMA.Services.Fingerprint
                 catch (Exception ex)
                 {
                     lastError = ex;
-                    _manager = null;
+                    Dispose();
                 }
             }
 
