@@ -3,16 +3,6 @@ using System.Windows;
 
 namespace ArbeitszeiterfassungMA.Services
 {
-    /// <summary>
-    /// Help topics of the windows that open help by name rather than by number.
-    /// </summary>
-    public static class HelpTopics
-    {
-        public const int Settings = HelpContextIds.MitarbeiterEinstellungen;
-        public const int PausenkorrekturDialog = HelpContextIds.MitarbeiterPausenkorrektur;
-        public const int UrlaubPlanenAlleMitarbeiter = HelpContextIds.MitarbeiterUrlaubszeitraum;
-    }
-
     public static class HelpService
     {
         private static readonly Dictionary<int, string> HilfeTexte = new Dictionary<int, string>

@@ -45,7 +45,7 @@ namespace ArbeitszeiterfassungMA.Windows
             {
                 if (e.Key == Key.F1)
                 {
-                    HelpService.OpenHelp(this, 203);
+                    HelpService.OpenHelp(this, HelpContextIds.MitarbeiterHistorie);
                     e.Handled = true;
                 }
             };

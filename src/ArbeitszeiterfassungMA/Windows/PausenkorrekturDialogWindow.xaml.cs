@@ -27,7 +27,7 @@ namespace ArbeitszeiterfassungMA.Windows
             {
                 if (e.Key == Key.F1)
                 {
-                    HelpService.OpenHelp(this, HelpTopics.PausenkorrekturDialog);
+                    HelpService.OpenHelp(this, HelpContextIds.MitarbeiterPausenkorrektur);
                     e.Handled = true;
                 }
             };

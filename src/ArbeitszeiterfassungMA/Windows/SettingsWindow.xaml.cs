@@ -38,7 +38,7 @@ namespace ArbeitszeiterfassungMA.Windows
             {
                 if (e.Key == Key.F1)
                 {
-                    HelpService.OpenHelp(this, HelpTopics.Settings);
+                    HelpService.OpenHelp(this, HelpContextIds.MitarbeiterEinstellungen);
                     e.Handled = true;
                 }
             };

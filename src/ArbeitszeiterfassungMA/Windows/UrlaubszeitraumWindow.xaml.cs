@@ -48,7 +48,7 @@ namespace ArbeitszeiterfassungMA.Windows
                 return;
             }
 
-            HelpService.OpenHelp(this, HelpTopics.UrlaubPlanenAlleMitarbeiter);
+            HelpService.OpenHelp(this, HelpContextIds.MitarbeiterUrlaubszeitraum);
             e.Handled = true;
         }
 
