@@ -174,13 +174,13 @@ namespace ArbeitszeiterfassungMA.Services
         {
             // Invalid ids return location 0 without touching the database.
             if (mitarbeiterId <= 0)
-                return 0;
+                return ArbeitsortHelper.VorOrt;
             var settings = await _settingsStore.LoadAsync().ConfigureAwait(false);
             using var connection = await _connectionFactory.CreateOpenConnectionAsync(settings, false).ConfigureAwait(false);
             // A primary home-office flag overrides the model and always yields work location 1.
             if (await LoadPrimaerHomeofficeAsync(connection, settings.Provider, mitarbeiterId).ConfigureAwait(false))
-                return 1;
-            var fallbackArbeitsort = 0;
+                return ArbeitsortHelper.Homeoffice;
+            var fallbackArbeitsort = ArbeitsortHelper.VorOrt;
             var modelTageTable = settings.Provider == DatabaseProvider.MySql ? "ArbeitszeitmodellTage" : "ArbeitszeitmodellTage";
             var modelTageColumns = await GetTableColumnsAsync(connection, null, settings.Provider, modelTageTable).ConfigureAwait(false);
             var modellColumns = await GetTableColumnsAsync(connection, null, settings.Provider, "MitarbeiterArbeitszeitmodell").ConfigureAwait(false);

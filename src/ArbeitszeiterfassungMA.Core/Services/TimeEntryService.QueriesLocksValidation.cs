@@ -437,7 +437,7 @@ SELECT @result;";
                 Typ = reader.IsDBNull(6) ? "Arbeit" : Convert.ToString(reader.GetValue(6), CultureInfo.InvariantCulture),
                 Arbeitsort = reader.FieldCount > 7 && !reader.IsDBNull(7)
     ? ArbeitsortHelper.Normalisieren(Convert.ToInt32(reader.GetValue(7), CultureInfo.InvariantCulture))
-    : 0,
+    : ArbeitsortHelper.VorOrt,
                 ProjektId = reader.FieldCount > 8 && !reader.IsDBNull(8) ? (int?)Convert.ToInt32(reader.GetValue(8), CultureInfo.InvariantCulture) : null,
                 ProjektName = reader.FieldCount > 9 && !reader.IsDBNull(9) ? Convert.ToString(reader.GetValue(9), CultureInfo.InvariantCulture) : string.Empty
             };

@@ -186,7 +186,7 @@ namespace ArbeitszeiterfassungMA.Services
             // type is stored with these cleared.
             arbeitsort = IstZeiteintrag(typ)
                 ? ArbeitsortHelper.Normalisieren(arbeitsort)
-                : 0;
+                : ArbeitsortHelper.VorOrt;
 
             if (!IstZeiteintrag(typ) || projektId.GetValueOrDefault() <= 0)
             {

@@ -37,7 +37,7 @@ namespace ArbeitszeiterfassungMA.Services
             typ = NormalizeEntryType(typ);
             // Absences are always stored with Arbeitsort 0. Only work entries keep a normalized
             // location.
-            arbeitsort = IstZeiteintrag(typ) ? ArbeitsortHelper.Normalisieren(arbeitsort) : 0;
+            arbeitsort = IstZeiteintrag(typ) ? ArbeitsortHelper.Normalisieren(arbeitsort) : ArbeitsortHelper.VorOrt;
             // Project ids of 0 or below are treated as no project. Absences never carry one.
             projektId = IstZeiteintrag(typ) && projektId.GetValueOrDefault() > 0 ? projektId : null;
 
