@@ -182,11 +182,11 @@ namespace ArbeitszeiterfassungMA.Services
                 return ArbeitsortHelper.Homeoffice;
             var fallbackArbeitsort = ArbeitsortHelper.VorOrt;
             var modelTageTable = settings.Provider == DatabaseProvider.MySql ? "ArbeitszeitmodellTage" : "ArbeitszeitmodellTage";
-            var modelTageColumns = await GetTableColumnsAsync(connection, null, settings.Provider, modelTageTable).ConfigureAwait(false);
-            var modellColumns = await GetTableColumnsAsync(connection, null, settings.Provider, "MitarbeiterArbeitszeitmodell").ConfigureAwait(false);
+            var modellTageColumns = await GetTableColumnsAsync(connection, null, settings.Provider, modelTageTable).ConfigureAwait(false);
+            var zuordnungColumns = await GetTableColumnsAsync(connection, null, settings.Provider, "MitarbeiterArbeitszeitmodell").ConfigureAwait(false);
             // The column names are checked exactly as the query below uses them. If any is absent,
             // the location falls back to 0 instead of the query failing.
-            if (!modelTageColumns.Contains("Arbeitsort") || !modellColumns.Contains("MitarbeiterId") || !modellColumns.Contains("ArbeitszeitmodellId"))
+            if (!modellTageColumns.Contains("Arbeitsort") || !zuordnungColumns.Contains("MitarbeiterId") || !zuordnungColumns.Contains("ArbeitszeitmodellId"))
                 return fallbackArbeitsort;
             // When several assignments are valid on the date, the one with the latest GueltigVon
             // wins. A NULL GueltigBis means open-ended.

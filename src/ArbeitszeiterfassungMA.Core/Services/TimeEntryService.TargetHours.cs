@@ -219,11 +219,11 @@ namespace ArbeitszeiterfassungMA.Services
             SollstundenBerechnungCache cache)
         {
             var zuordnungColumns = await GetTableColumnsCachedAsync(connection, transaction, provider, "MitarbeiterArbeitszeitmodell", cache).ConfigureAwait(false);
-            var modellColumns = await GetTableColumnsCachedAsync(connection, transaction, provider, "ArbeitszeitmodellTage", cache).ConfigureAwait(false);
+            var modellTageColumns = await GetTableColumnsCachedAsync(connection, transaction, provider, "ArbeitszeitmodellTage", cache).ConfigureAwait(false);
 
             // Null results are not cached, so a missing assignment or model is queried again for
             // every date.
-            if (zuordnungColumns.Count == 0 || modellColumns.Count == 0)
+            if (zuordnungColumns.Count == 0 || modellTageColumns.Count == 0)
             {
                 return null;
             }
@@ -287,9 +287,9 @@ namespace ArbeitszeiterfassungMA.Services
             }
 
             int berechnungsart = 0;
-            var modellColumns2 = await GetTableColumnsCachedAsync(connection, transaction, provider, "Arbeitszeitmodelle", cache).ConfigureAwait(false);
-            var modellIdColumn = ResolveFirstExistingColumn(modellColumns2, "Id");
-            var berechnungsartColumn = ResolveFirstExistingColumn(modellColumns2, "AbwesenheitsBerechnungsart", "AbwesenheitsBerechnung");
+            var modellColumns = await GetTableColumnsCachedAsync(connection, transaction, provider, "Arbeitszeitmodelle", cache).ConfigureAwait(false);
+            var modellIdColumn = ResolveFirstExistingColumn(modellColumns, "Id");
+            var berechnungsartColumn = ResolveFirstExistingColumn(modellColumns, "AbwesenheitsBerechnungsart", "AbwesenheitsBerechnung");
 
             if (!string.IsNullOrWhiteSpace(modellIdColumn) && !string.IsNullOrWhiteSpace(berechnungsartColumn))
             {
@@ -312,10 +312,10 @@ namespace ArbeitszeiterfassungMA.Services
                 }
             }
 
-            var modellIdColumnTage = ResolveFirstExistingColumn(modellColumns, "ArbeitszeitmodellId", "ArbeitszeitModellId");
-            var wochentagColumn = ResolveFirstExistingColumn(modellColumns, "Wochentag");
-            var sollMinutenColumn = ResolveFirstExistingColumn(modellColumns, "SollMinuten");
-            var arbeitstagColumn = ResolveFirstExistingColumn(modellColumns, "IstArbeitstag");
+            var modellIdColumnTage = ResolveFirstExistingColumn(modellTageColumns, "ArbeitszeitmodellId", "ArbeitszeitModellId");
+            var wochentagColumn = ResolveFirstExistingColumn(modellTageColumns, "Wochentag");
+            var sollMinutenColumn = ResolveFirstExistingColumn(modellTageColumns, "SollMinuten");
+            var arbeitstagColumn = ResolveFirstExistingColumn(modellTageColumns, "IstArbeitstag");
 
             if (string.IsNullOrWhiteSpace(modellIdColumnTage) || string.IsNullOrWhiteSpace(wochentagColumn) || string.IsNullOrWhiteSpace(sollMinutenColumn) || string.IsNullOrWhiteSpace(arbeitstagColumn))
             {
