@@ -54,8 +54,8 @@ namespace ArbeitszeiterfassungMA.Models
         public string ArbeitsortText => IsUrlaub || IsKrank || IsFeiertag ? string.Empty : ArbeitsortHelper.Anzeigename(Arbeitsort);
         public string PauseText => PauseMinuten > 0 ? PauseMinuten.ToString(CultureInfo.InvariantCulture) + " min" : "-";
         public string ProjektText => IsUrlaub || IsKrank || IsFeiertag ? string.Empty : ProjektName ?? string.Empty;
-        public string DauerAnzeige => this.BerechneDauerText();
-        public string DauerText => this.DauerAnzeige;
+        public string DauerAnzeige => BerechneDauerText();
+        public string DauerText => DauerAnzeige;
 
         /// <summary>
         /// Net duration text, e.g. 08:00-16:45 with 30 break minutes gives 465 min, shown as "7

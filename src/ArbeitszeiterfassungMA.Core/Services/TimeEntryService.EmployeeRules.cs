@@ -181,8 +181,7 @@ namespace ArbeitszeiterfassungMA.Services
             if (await LoadPrimaerHomeofficeAsync(connection, settings.Provider, mitarbeiterId).ConfigureAwait(false))
                 return ArbeitsortHelper.Homeoffice;
             var fallbackArbeitsort = ArbeitsortHelper.VorOrt;
-            var modelTageTable = settings.Provider == DatabaseProvider.MySql ? "ArbeitszeitmodellTage" : "ArbeitszeitmodellTage";
-            var modellTageColumns = await GetTableColumnsAsync(connection, null, settings.Provider, modelTageTable).ConfigureAwait(false);
+            var modellTageColumns = await GetTableColumnsAsync(connection, null, settings.Provider, "ArbeitszeitmodellTage").ConfigureAwait(false);
             var zuordnungColumns = await GetTableColumnsAsync(connection, null, settings.Provider, "MitarbeiterArbeitszeitmodell").ConfigureAwait(false);
             // The column names are checked exactly as the query below uses them. If any is absent,
             // the location falls back to 0 instead of the query failing.
@@ -433,7 +432,7 @@ ORDER BY z.GueltigVon DESC;";
                 }
                 // Fixed minutes are converted to hours, for example 480 minutes gives 8.0 and 450
                 // gives 7.5.
-                return (decimal)tag.SollMinuten / 60m;
+                return tag.SollMinuten / 60m;
             }
             // An employee with model assignments but none valid on this date gets 0 hours. The
             // legacy monthly default is used only for people who have never had a model.

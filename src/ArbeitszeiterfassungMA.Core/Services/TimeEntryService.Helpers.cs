@@ -833,9 +833,7 @@ namespace ArbeitszeiterfassungMA.Services
             // Without an active column every employee is listed.
             string whereClause = string.IsNullOrWhiteSpace(activeColumn)
                 ? string.Empty
-                : (provider == DatabaseProvider.MySql
-                    ? " WHERE " + EscapeIdentifier(activeColumn, provider) + " = 1"
-                    : " WHERE " + EscapeIdentifier(activeColumn, provider) + " = 1");
+                : " WHERE " + EscapeIdentifier(activeColumn, provider) + " = 1";
 
             if (provider != DatabaseProvider.MySql)
             {

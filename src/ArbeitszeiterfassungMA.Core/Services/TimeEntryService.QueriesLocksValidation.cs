@@ -426,7 +426,7 @@ SELECT @result;";
         /// </summary>
         private static ZeiteintragRecord ReadEntry(DbDataReader reader)
         {
-            var entry = new ZeiteintragRecord
+            return new ZeiteintragRecord
             {
                 Id = Convert.ToInt32(reader.GetValue(0), CultureInfo.InvariantCulture),
                 MitarbeiterId = Convert.ToInt32(reader.GetValue(1), CultureInfo.InvariantCulture),
@@ -441,8 +441,6 @@ SELECT @result;";
                 ProjektId = reader.FieldCount > 8 && !reader.IsDBNull(8) ? (int?)Convert.ToInt32(reader.GetValue(8), CultureInfo.InvariantCulture) : null,
                 ProjektName = reader.FieldCount > 9 && !reader.IsDBNull(9) ? Convert.ToString(reader.GetValue(9), CultureInfo.InvariantCulture) : string.Empty
             };
-
-            return entry;
         }
 
         /// <summary>

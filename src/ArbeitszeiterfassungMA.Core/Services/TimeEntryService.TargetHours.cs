@@ -23,10 +23,9 @@ namespace ArbeitszeiterfassungMA.Services
                 return 0m;
             }
 
-            // DayOfWeek counts Sunday as 0, so it is mapped to 7; model weekdays are 1 = Monday
-            // through 7 = Sunday. If a weekday appears more than once, the first matching row
-            // wins. The same mapping must be kept in the loop below.
-            var modellTagDatum = modell.Tage.FirstOrDefault(x => x.Wochentag == ((int)datum.DayOfWeek == 0 ? 7 : (int)datum.DayOfWeek));
+            // Model weekdays are 1 = Monday through 7 = Sunday, as ZuIsoWochentag numbers them. If
+            // a weekday appears more than once, the first matching row wins.
+            var modellTagDatum = modell.Tage.FirstOrDefault(x => x.Wochentag == ZuIsoWochentag(datum.DayOfWeek));
             // A day is a working day only if the model marks it as such and gives it positive
             // minutes. A date that is not a working day gets 0 without the month being
             // distributed.
@@ -54,7 +53,7 @@ namespace ArbeitszeiterfassungMA.Services
             // employed ones, so a partial month gets a reduced share instead of the full target.
             for (var lauf = monatsStart; lauf < monatsEnde; lauf = lauf.AddDays(1))
             {
-                var modellTag = modell.Tage.FirstOrDefault(x => x.Wochentag == ((int)lauf.DayOfWeek == 0 ? 7 : (int)lauf.DayOfWeek));
+                var modellTag = modell.Tage.FirstOrDefault(x => x.Wochentag == ZuIsoWochentag(lauf.DayOfWeek));
                 if (modellTag == null || !modellTag.IstArbeitstag || modellTag.SollMinuten <= 0)
                 {
                     continue;
@@ -421,8 +420,8 @@ namespace ArbeitszeiterfassungMA.Services
                                 // Set as soon as a row exists, even if both of its values are NULL
                                 // or zero.
                                 result.IstExpliziteMonatsvorgabe = true;
-                                var monatsStunden = reader.IsDBNull(0) ? (decimal?)null : ReadNullableDecimal(reader.GetValue(0));
-                                var tagesStunden = reader.IsDBNull(1) ? (decimal?)null : ReadNullableDecimal(reader.GetValue(1));
+                                var monatsStunden = reader.IsDBNull(0) ? null : ReadNullableDecimal(reader.GetValue(0));
+                                var tagesStunden = reader.IsDBNull(1) ? null : ReadNullableDecimal(reader.GetValue(1));
                                 if (monatsStunden.HasValue && monatsStunden.Value > 0m)
                                 {
                                     result.MonatsStunden = monatsStunden.Value;
@@ -584,8 +583,8 @@ namespace ArbeitszeiterfassungMA.Services
                     {
                         if (await reader.ReadAsync().ConfigureAwait(false))
                         {
-                            var monatValue = reader.IsDBNull(0) ? (decimal?)null : ReadNullableDecimal(reader.GetValue(0));
-                            var tagValue = reader.IsDBNull(1) ? (decimal?)null : ReadNullableDecimal(reader.GetValue(1));
+                            var monatValue = reader.IsDBNull(0) ? null : ReadNullableDecimal(reader.GetValue(0));
+                            var tagValue = reader.IsDBNull(1) ? null : ReadNullableDecimal(reader.GetValue(1));
                             if (monatValue.HasValue && monatValue.Value > 0m)
                             {
                                 monatsStunden = monatValue.Value;

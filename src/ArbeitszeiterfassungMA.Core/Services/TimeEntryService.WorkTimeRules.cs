@@ -53,7 +53,7 @@ namespace ArbeitszeiterfassungMA.Services
             ZeiteintragRecord eintrag,
             IReadOnlyList<ZeiteintragRecord> vorhandeneEintraege,
             ArbeitszeitRegelSettings einstellungen,
-            ICollection<ArbeitszeiterfassungMA.Models.ArbeitszeitRegelViolation> verstoesse)
+            ICollection<ArbeitszeitRegelViolation> verstoesse)
         {
             // The entry being checked replaces any stored version with the same Id, so its old
             // values are not counted twice for the day.
@@ -264,7 +264,7 @@ namespace ArbeitszeiterfassungMA.Services
             ZeiteintragRecord eintrag,
             IReadOnlyList<ZeiteintragRecord> vorhandeneEintraege,
             ArbeitszeitRegelSettings einstellungen,
-            ICollection<ArbeitszeiterfassungMA.Models.ArbeitszeitRegelViolation> verstoesse)
+            ICollection<ArbeitszeitRegelViolation> verstoesse)
         {
             var mindestRuhezeit = einstellungen.MindestruhezeitStunden <= 0m ? 11m : einstellungen.MindestruhezeitStunden;
             var mindestRuhezeitSpanne = TimeSpan.FromHours((double)mindestRuhezeit);
@@ -339,7 +339,7 @@ namespace ArbeitszeiterfassungMA.Services
             ZeiteintragRecord eintrag,
             IReadOnlyList<ZeiteintragRecord> vorhandeneEintraege,
             ArbeitszeitRegelSettings einstellungen,
-            ICollection<ArbeitszeiterfassungMA.Models.ArbeitszeitRegelViolation> verstoesse)
+            ICollection<ArbeitszeitRegelViolation> verstoesse)
         {
             var istSonntag = eintrag.Datum.DayOfWeek == DayOfWeek.Sunday;
             // A holiday is found only from an entry of type Feiertag on the same date, not from a
@@ -373,7 +373,7 @@ namespace ArbeitszeiterfassungMA.Services
             ArbeitszeitRegelSettings einstellungen,
             DateTime start,
             DateTime ende,
-            ICollection<ArbeitszeiterfassungMA.Models.ArbeitszeitRegelViolation> verstoesse)
+            ICollection<ArbeitszeitRegelViolation> verstoesse)
         {
             if (!einstellungen.NachtarbeitPruefen)
             {
@@ -571,10 +571,10 @@ namespace ArbeitszeiterfassungMA.Services
             int mitarbeiterId,
             int? eintragId,
             DateTime datum,
-            IReadOnlyList<ArbeitszeiterfassungMA.Models.ArbeitszeitRegelViolation> pruefung)
+            IReadOnlyList<ArbeitszeitRegelViolation> pruefung)
         {
-            var warnungen = (pruefung ?? Array.Empty<ArbeitszeiterfassungMA.Models.ArbeitszeitRegelViolation>())
-                .Where(x => x != null && x.Severity == ArbeitszeiterfassungMA.Models.ArbeitszeitRegelSeverity.Warnung)
+            var warnungen = (pruefung ?? Array.Empty<ArbeitszeitRegelViolation>())
+                .Where(x => x != null && x.Severity == ArbeitszeitRegelSeverity.Warnung)
                 .ToList();
 
             if (warnungen.Count == 0)
