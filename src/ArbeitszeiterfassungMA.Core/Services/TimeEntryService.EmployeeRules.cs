@@ -19,7 +19,7 @@ namespace ArbeitszeiterfassungMA.Services
     /// - Krankheit
     /// - Feiertage
     ///
-    /// Zusätzliche Vorgaben dieser Version:
+    /// Zusätzliche Vorgaben:
     /// - Mitarbeiter dürfen nur ab Einstellungsdatum buchen
     /// - Mitarbeiter dürfen nicht über das Abgangsdatum hinaus buchen
     /// - Monat muss bis zum Monatsabschluss frei sein

@@ -97,9 +97,9 @@ namespace ArbeitszeiterfassungMA.Services
             }
 
             var erforderlichePause = ErmittleErforderlichePauseMinuten(nettoStunden, einstellungen);
-            // The break check uses AnrechenbarePauseMinuten, which presumably combines breaks
-            // recorded on the entries with gaps between entries. The message below shows both
-            // parts separately when there are gaps.
+            // The break check uses AnrechenbarePauseMinuten, which adds the breaks recorded on the
+            // entries to the gaps between entries. The message below shows both parts separately
+            // when there are gaps.
             if (erforderlichePause > 0 && auswertung.AnrechenbarePauseMinuten < erforderlichePause)
             {
                 // When configured as an error, a break violation cannot be overridden by
