@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using ArbeitszeiterfassungMA.Models;
-using MySql.Data.MySqlClient;
 
 namespace ArbeitszeiterfassungMA.Services
 {
